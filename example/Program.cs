@@ -12,7 +12,10 @@ namespace AdLab
 			Form form = new Form();
 			Adlable ad = new Adlable();
 			ad.LabSize = new Size(280, 22);
-			ad.Url = args[0];
+			if (args.Length > 0)
+			{
+				ad.Url = args[0];
+			}
 			form.Controls.Add(ad);
 			Application.Run(form);
 		}

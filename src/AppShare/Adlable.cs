@@ -88,12 +88,15 @@ namespace AdLab
 
 		protected virtual void timer1_Tick(object sender, System.EventArgs e)
 		{
-			if(ADcount!=0)
+			lock(this.strAD)
 			{
-				this.lblDisplay.Text=this.strAD[this.curAD*2];
-                this.lblDisplay.Links.Clear();
-                this.lblDisplay.Links.Add(0, this.strAD[this.curAD * 2].Length, this.strAD[this.curAD * 2 + 1]);
-                this.curAD = (this.curAD + 1) % this.ADcount;
+				if(ADcount!=0)
+				{
+					this.lblDisplay.Text=this.strAD[this.curAD*2];
+					this.lblDisplay.Links.Clear();
+					this.lblDisplay.Links.Add(0, this.strAD[this.curAD * 2].Length, this.strAD[this.curAD * 2 + 1]);
+					this.curAD = (this.curAD + 1) % this.ADcount;
+				}
 			}
 		}
 
@@ -217,35 +220,58 @@ namespace AdLab
 			{
 				return 0;
 			}
-			dataStream = webRes.GetResponseStream();
-			reader = new StreamReader(dataStream,Encoding.Default);
-			strAD=reader.ReadToEnd();
-			reader.Close();
-			dataStream.Close();
-			webRes.Close();
+			try
+			{
+				dataStream = webRes.GetResponseStream();
+				reader = new StreamReader(dataStream,Encoding.Default);
+				strAD=reader.ReadToEnd();
+				reader.Close();
+				dataStream.Close();
+			}
+			catch
+			{
+				return 0;
+			}
+			finally
+			{
+				webRes.Close();
+			}
 
 			strAD=strAD.Replace("\r\n","|");
 
 			myAD=strAD.Split('|');
-			this.ADcount=((myAD.Length)<20)?(myAD.Length):20;
-			for(i=0;i<this.ADcount;i++)
+			lock(this.strAD)
 			{
-				this.strAD[i]=myAD[i];
+				this.ADcount=((myAD.Length)<20)?(myAD.Length):20;
+				for(i=0;i<this.ADcount;i++)
+				{
+					this.strAD[i]=myAD[i];
+				}
+				this.ADcount/=2;
 			}
-			this.ADcount/=2;
 			return 1;
 		}
 
 		private void timer2_Tick(object sender, System.EventArgs e)
 		{
-			if(GetAD(this.sADUrl)==1)
+			System.Threading.SynchronizationContext ui = System.Threading.SynchronizationContext.Current;
+			this.timer2.Enabled = false;
+			System.Threading.ThreadPool.QueueUserWorkItem(delegate(object state)
 			{
-				this.timer2.Interval=180000;
-			}
-			else
-			{
-				this.timer2.Interval=60000;
-			}
+				int result = GetAD(this.sADUrl);
+				ui.Post(delegate(object posted)
+				{
+					if(result==1)
+					{
+						this.timer2.Interval=180000;
+					}
+					else
+					{
+						this.timer2.Interval=60000;
+					}
+					this.timer2.Enabled = !this.IsDisposed;
+				}, null);
+			});
 		}
 
     }

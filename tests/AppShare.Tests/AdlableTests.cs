@@ -12,7 +12,7 @@ namespace AdLab
 {
 	public class AdlableTests
 	{
-		private static readonly string adUrl = Serve("One|one.example\r\nTwo|two.example\r\n");
+		private static readonly string adUrl = Serve("One|one.example\r\nTwo|two.example\r\n", 0, false);
 
 		private static int FreePort()
 		{
@@ -23,25 +23,25 @@ namespace AdLab
 			return port;
 		}
 
-		private static string Serve(string ads)
+		private static string Serve(string ads, int delay, bool drop)
 		{
-			string url = "http://127.0.0.1:" + FreePort() + "/";
-			HttpListener server = new HttpListener();
-			server.Prefixes.Add(url);
+			TcpListener server = new TcpListener(IPAddress.Loopback, 0);
 			server.Start();
 			Thread thread = new Thread(delegate()
 			{
 				while (true)
 				{
-					HttpListenerResponse res = server.GetContext().Response;
-					byte[] body = Encoding.UTF8.GetBytes(ads);
-					res.OutputStream.Write(body, 0, body.Length);
-					res.Close();
+					Socket client = server.AcceptSocket();
+					client.Receive(new byte[4096]);
+					client.Send(Encoding.UTF8.GetBytes("HTTP/1.0 200 OK\r\n\r\n" + ads));
+					Thread.Sleep(delay);
+					client.LingerState = new LingerOption(drop, 0);
+					client.Close();
 				}
 			});
 			thread.IsBackground = true;
 			thread.Start();
-			return url + "ad.txt";
+			return "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/ad.txt";
 		}
 
 		private static bool WaitFor(Func<bool> done, int seconds)
@@ -55,9 +55,9 @@ namespace AdLab
 			return done();
 		}
 
-		private static void Raise(LinkLabel label, string name, EventArgs e)
+		private static void Raise(object target, string name, params object[] args)
 		{
-			label.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(label, new object[] { e });
+			target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
 		}
 
 		private static Adlable Make(string url)
@@ -79,6 +79,16 @@ namespace AdLab
 			Assert.True(WaitFor(() => label.Text == "Two", 60));
 			Assert.Equal("two.example", label.Links[0].LinkData);
 			Assert.Equal("", dead.Controls[0].Text);
+			Adlable slow = Make(Serve("Slow|slow.example\r\n", 3000, false));
+			Adlable dropped = Make(Serve("Dropped|dropped.example\r\n", 500, true));
+			DateTime start = DateTime.Now;
+			Raise(slow, "timer2_Tick", null, EventArgs.Empty);
+			Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(1));
+			Raise(dropped, "timer2_Tick", null, EventArgs.Empty);
+			Assert.True(WaitFor(() => slow.Controls[0].Text == "Slow", 60));
+			System.Windows.Forms.Timer retry = (System.Windows.Forms.Timer)typeof(Adlable).GetField("timer2", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dropped);
+			Assert.True(WaitFor(() => retry.Enabled && retry.Interval == 60000, 60));
+			Assert.Equal("", dropped.Controls[0].Text);
 		}
 
 		[Fact]
