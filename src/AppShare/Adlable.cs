@@ -208,7 +208,7 @@ namespace AdLab
 			HttpWebResponse webRes;
 			Stream dataStream;
 			StreamReader reader;
-			string strAD;
+			string strText;
 			string[] myAD;
 			int i;
 			
@@ -224,7 +224,7 @@ namespace AdLab
 			{
 				dataStream = webRes.GetResponseStream();
 				reader = new StreamReader(dataStream,Encoding.Default);
-				strAD=reader.ReadToEnd();
+				strText=reader.ReadToEnd();
 				reader.Close();
 				dataStream.Close();
 			}
@@ -237,9 +237,9 @@ namespace AdLab
 				webRes.Close();
 			}
 
-			strAD=strAD.Replace("\r\n","|");
+			strText=strText.Replace("\r\n","|");
 
-			myAD=strAD.Split('|');
+			myAD=strText.Split('|');
 			lock(this.strAD)
 			{
 				this.ADcount=((myAD.Length)<20)?(myAD.Length):20;
